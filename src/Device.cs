@@ -25,5 +25,21 @@ public class Device {
 		sl.id = slotId;
 		arrSlots.Add(sl);
 	}
+	
+	public ArrayList getSlotArray() {
+		return arrSlots;
+	}
+	
+	/// <summary>
+	/// The last value the server gave for the slot of that name; empty when there is no such slot.
+	/// </summary>
+	public string getValueByName(string slotName) {
+		foreach(Slot sl in arrSlots) {
+			if(sl.name.Equals(slotName)) {
+				return sl.dataValue;
+			}
+		}
+		return string.Empty;
+	}
 
 }

@@ -329,6 +329,9 @@ public class GameLogic : MonoBehaviour
 	
 	public void clearDevicesToConfig()
 	{
+		if(rehabConnexClient != null){
+			rehabConnexClient.ResetData();
+		}
 	}
 	
 	public void addDeviceToConfig(string deviceId)
@@ -1123,6 +1126,7 @@ public class GameLogic : MonoBehaviour
 	
 	public void sendNetworkValue(string inName, string inMessage){
 		if(rehabConnexClient.isConnected()){
+			rehabConnexClient.SendConfigMessageAndWaitForReply("set","server.clients."+searchClientName+".devices."+searchDeviceName+".slotsets.normalized.slots."+inName,inMessage);
 		}
 	}
 	
