@@ -531,8 +531,11 @@ public class RehabConnexConfig : MonoBehaviour
                             string.Empty + "----slotsets" + title2 + "----"))
                             {
                                 this.workSetting = container;
-                                this.slotsetsJobId = this.SendConfigMessageConnex("get.objects",
-                                    string.Empty + ((Node)selectDeviceNode[container]).id + ".slotsets", string.Empty);
+                                lock (this)
+                                {
+                                    this.slotsetsJobId = this.SendConfigMessageConnex("get.objects",
+                                        string.Empty + ((Node)selectDeviceNode[container]).id + ".slotsets", string.Empty);
+                                }
                                 selectSlotsetNode[container] = null;
                                 selectSlotNode[container] = null;
                             }
@@ -577,9 +580,13 @@ public class RehabConnexConfig : MonoBehaviour
                                         checkerId))
                                     {
                                         this.workSetting = container;
-                                        this.slotsJobId = this.SendConfigMessageConnex("get.objects", string.Empty + n.id + ".slots", string.Empty);
+                                        lock (this)
+                                        {
+                                            this.slotsJobId = this.SendConfigMessageConnex("get.objects", string.Empty + n.id + ".slots", string.Empty);
+                                        }
                                         this.selectSlotsetNode[container] =
                                             this.GetNodeById(n.id);
+                                        slotset = (Node)this.selectSlotsetNode[container];
                                     }
                                     this.containerTopFlow += 25;
                                 }
@@ -731,7 +738,10 @@ public class RehabConnexConfig : MonoBehaviour
                 {
                     if (GUI.Button(new Rect(containerLeft, containerTopFlow, 140, 20), "LoadStructure"))
                     {
-                        this.structureWaitJobId = this.SendConfigMessageConnex("get", "structure", string.Empty);
+                        lock (this)
+                        {
+                            this.structureWaitJobId = this.SendConfigMessageConnex("get", "structure", string.Empty);
+                        }
                     }
                     this.containerTopFlow += 25;
                     Int32 heighta = 350;
@@ -813,8 +823,9 @@ public class RehabConnexConfig : MonoBehaviour
             try
             {
                 // Read blocks this background thread until data arrives. stringBuffer, the node
-                // lists and consoleText are also used by OnGUI on the main thread, and the code
-                // here takes no lock.
+                // lists and consoleText are also used by OnGUI on the main thread. Replies are
+                // processed under a lock that OnGUI also holds while it sends a request and stores
+                // its job id, so a quick reply cannot be matched before the id is stored.
                 Int32 bytesRead = networkStream.Read(bytes, 0, bytes.Length);
                 if (bytesRead > 0)
                 {
@@ -881,6 +892,7 @@ public class RehabConnexConfig : MonoBehaviour
     {
         string data = string.Empty;
         int btemp = -1;
+        lock (this)
         do
         {
             // The buffer may hold several messages or a partial one. Each loop pass takes exactly
