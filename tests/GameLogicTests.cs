@@ -9,11 +9,6 @@ public class GameLogicTests : Stage
     private const string Robot = "server.clients.armtrainer.devices.robot.slotsets.normalized.slots.";
     private const string Glove = "server.clients.sensors.devices.glove.slotsets.normalized.slots.";
 
-    private string GameLogicPart()
-    {
-        return Screen().Substring(0, Screen().IndexOf("Button \"debug\""));
-    }
-
     private int Count(string text)
     {
         return Screen().Split(new string[] { text }, StringSplitOptions.None).Length - 1;

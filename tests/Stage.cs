@@ -108,20 +108,14 @@ public class Stage : IDisposable
         }
     }
 
-    protected TcpClient Connect()
-    {
-        TcpClient socket = new TcpClient();
-        socket.Connect(IPAddress.Loopback, 42000);
-        sockets.Add(socket);
-        return socket;
-    }
-
     /// <summary>One request to the server on a connection of the test's own: "ok argument" or "error argument".</summary>
     protected string Request(string command, string path, string argument = "")
     {
         if (writer == null)
         {
-            TcpClient socket = Connect();
+            TcpClient socket = new TcpClient();
+            socket.Connect(IPAddress.Loopback, 42000);
+            sockets.Add(socket);
             requests = new StreamReader(socket.GetStream());
             writer = new StreamWriter(socket.GetStream());
         }
