@@ -369,6 +369,9 @@ public class RehabConnexConfig : MonoBehaviour
         {
             this.configBoxVisible = !this.configBoxVisible;
         }
+        // The panel iterates the node lists that the receive thread fills, so it is drawn under
+        // the lock that reply processing holds.
+        lock (this)
         if (this.configBoxVisible)
         {
             GUI.Label(new Rect(containerLeft, containerTop, 400, 50),
@@ -523,7 +526,7 @@ public class RehabConnexConfig : MonoBehaviour
                             // placed side by side 90 pixels apart.
                             this.containerTopFlow = containerDeviceBottom;
                             title2 = string.Empty;
-                            if (selectDeviceNode[container] == null)
+                            if (selectSlotsetNode[container] == null)
                             {
                                 title2 = "*";
                             }
@@ -531,11 +534,8 @@ public class RehabConnexConfig : MonoBehaviour
                             string.Empty + "----slotsets" + title2 + "----"))
                             {
                                 this.workSetting = container;
-                                lock (this)
-                                {
-                                    this.slotsetsJobId = this.SendConfigMessageConnex("get.objects",
-                                        string.Empty + ((Node)selectDeviceNode[container]).id + ".slotsets", string.Empty);
-                                }
+                                this.slotsetsJobId = this.SendConfigMessageConnex("get.objects",
+                                    string.Empty + ((Node)selectDeviceNode[container]).id + ".slotsets", string.Empty);
                                 selectSlotsetNode[container] = null;
                                 selectSlotNode[container] = null;
                             }
@@ -580,10 +580,7 @@ public class RehabConnexConfig : MonoBehaviour
                                         checkerId))
                                     {
                                         this.workSetting = container;
-                                        lock (this)
-                                        {
-                                            this.slotsJobId = this.SendConfigMessageConnex("get.objects", string.Empty + n.id + ".slots", string.Empty);
-                                        }
+                                        this.slotsJobId = this.SendConfigMessageConnex("get.objects", string.Empty + n.id + ".slots", string.Empty);
                                         this.selectSlotsetNode[container] =
                                             this.GetNodeById(n.id);
                                         slotset = (Node)this.selectSlotsetNode[container];
@@ -602,7 +599,7 @@ public class RehabConnexConfig : MonoBehaviour
                         {
                             this.containerTopFlow = containerDeviceBottom;
                             title2 = string.Empty;
-                            if (selectDeviceNode[container] == null)
+                            if (selectSlotNode[container] == null)
                             {
                                  title2 = "*";
                             }
@@ -738,10 +735,7 @@ public class RehabConnexConfig : MonoBehaviour
                 {
                     if (GUI.Button(new Rect(containerLeft, containerTopFlow, 140, 20), "LoadStructure"))
                     {
-                        lock (this)
-                        {
-                            this.structureWaitJobId = this.SendConfigMessageConnex("get", "structure", string.Empty);
-                        }
+                        this.structureWaitJobId = this.SendConfigMessageConnex("get", "structure", string.Empty);
                     }
                     this.containerTopFlow += 25;
                     Int32 heighta = 350;
@@ -822,10 +816,10 @@ public class RehabConnexConfig : MonoBehaviour
         {
             try
             {
-                // Read blocks this background thread until data arrives. stringBuffer, the node
-                // lists and consoleText are also used by OnGUI on the main thread. Replies are
-                // processed under a lock that OnGUI also holds while it sends a request and stores
-                // its job id, so a quick reply cannot be matched before the id is stored.
+                // Read blocks this background thread until data arrives. The node lists and
+                // consoleText are also used by OnGUI on the main thread. Replies are processed
+                // under a lock that OnGUI holds while it draws the panel and sends, so a quick
+                // reply cannot be matched before its job id is stored.
                 Int32 bytesRead = networkStream.Read(bytes, 0, bytes.Length);
                 if (bytesRead > 0)
                 {
@@ -839,23 +833,24 @@ public class RehabConnexConfig : MonoBehaviour
                 }
                 else
                 {
-                    // A zero-byte read means the peer closed the stream. The loop still drains any
-                    // complete lines already buffered and then keeps polling every 20 ms.
+                    // A zero-byte read means the peer closed the stream. Any complete lines
+                    // already buffered are drained, and the thread ends.
                     ProcessDataReceived();
+                    return;
                 }
             }
             catch (IOException e)
             {
                 System.Console.WriteLine("IOException.an error" + e);
                 ProcessDataReceived();
+                return;
             }
             catch (SocketException)
             {
-                // After the stream and client are closed, the loop keeps running, and later Reads
-                // on the closed stream land in the exception handlers again.
                 networkStream.Close();
                 tcpClient.Close();
                 System.Console.WriteLine("IOException.Conection is broken!");
+                return;
             }
             Thread.Sleep(20);
         }
@@ -865,8 +860,8 @@ public class RehabConnexConfig : MonoBehaviour
     {
         if (this.thrInputConfigServiceClient != null)
         {
-            // The receive thread loops forever and blocks in Read, so it has to be aborted on
-            // quit, otherwise it would keep the process alive.
+            // The receive thread blocks in Read for as long as the connection lasts, so it has to
+            // be aborted on quit, otherwise it would keep the process alive.
             this.thrInputConfigServiceClient.Abort();
             Debug.Log(this.thrInputConfigServiceClient.IsAlive);
         }
@@ -874,6 +869,8 @@ public class RehabConnexConfig : MonoBehaviour
         {
             Debug.Log("thrInputConfigServiceClient is null");
         }
+        // Closing the client closes its stream, which swSender writes to, and the socket.
+        this.tcpClient.Close();
     }
 
         /// <summary>
@@ -1187,43 +1184,53 @@ public class RehabConnexConfig : MonoBehaviour
     /// <param name="cmdArgument"></param>
     private string SendConfigMessageConnex(string cmd, string cmdPath, string cmdArgument)
     {
-        // Each send takes the next job id ("job1", "job2", ...). Replies are matched back to the
-        // request by this id, so it must stay unique for the life of the connection.
-        this.configConnectionId++;
-        string jobId = "job" + this.configConnectionId;
-
-        if (this.debugClass)
+        // Start, OnGUI and the receive thread all send, so the job counter, the history and the
+        // writer are used under one lock.
+        lock (this)
         {
-            print("SendConfigMessageConnex() " +
-                cmd + " " + jobId + " " + cmdPath +
-                " " + this.convertToConfigMessageConnex(cmdArgument) + string.Empty);
+            // Each send takes the next job id ("job1", "job2", ...). Replies are matched back to the
+            // request by this id, so it must stay unique for the life of the connection.
+            this.configConnectionId++;
+            string jobId = "job" + this.configConnectionId;
+
+            if (this.debugClass)
+            {
+                print("SendConfigMessageConnex() " +
+                    cmd + " " + jobId + " " + cmdPath +
+                    " " + this.convertToConfigMessageConnex(cmdArgument) + string.Empty);
+            }
+
+            //Buildup the normal configmessageconnex object
+            ConfigMessageConnex cmfToSend = new ConfigMessageConnex();
+            cmfToSend.externalId = jobId;
+            cmfToSend.command = cmd;
+            cmfToSend.path = cmdPath;
+            cmfToSend.argument = cmdArgument;
+
+            //add it to history, it can be helpful later on to rebuild relations
+            this.arrConfigMessageSent.Add(cmfToSend);
+
+            // Wire format is "cmd jobId path argument" separated by single spaces. Only the argument
+            // is escaped, so a path with a space would shift the fields seen by the receiver.
+            string sendMsg = string.Empty +
+                cmd + " " +
+                jobId + " " +
+                cmdPath + " " +
+                this.convertToConfigMessageConnex(cmdArgument) + "\n";
+            // The outgoing message is put at the front of the console log, so the newest traffic shows
+            // on top.
+            this.consoleText = "\n" + sendMsg + string.Empty + this.consoleText;
+            // Without a connection (the server was not up at Start) there is no writer, and the
+            // message goes no further than the console log.
+            if (this.swSender != null)
+            {
+                // WriteLine adds its own line ending after the "\n" already in sendMsg, so each
+                // message goes out followed by an extra line break.
+                this.swSender.WriteLine(sendMsg);
+                this.swSender.Flush();
+            }
+            return jobId;
         }
-
-        //Buildup the normal configmessageconnex object
-        ConfigMessageConnex cmfToSend = new ConfigMessageConnex();
-        cmfToSend.externalId = jobId;
-        cmfToSend.command = cmd;
-        cmfToSend.path = cmdPath;
-        cmfToSend.argument = cmdArgument;
-
-        //add it to history, it can be helpful later on to rebuild relations
-        this.arrConfigMessageSent.Add(cmfToSend);
-
-        // Wire format is "cmd jobId path argument" separated by single spaces. Only the argument
-        // is escaped, so a path with a space would shift the fields seen by the receiver.
-        string sendMsg = string.Empty +
-            cmd + " " +
-            jobId + " " +
-            cmdPath + " " +
-            this.convertToConfigMessageConnex(cmdArgument) + "\n";
-        // The outgoing message is put at the front of the console log, so the newest traffic shows
-        // on top.
-        this.consoleText = "\n" + sendMsg + string.Empty + this.consoleText;
-        // WriteLine adds its own line ending after the "\n" already in sendMsg, so each message
-        // goes out followed by an extra line break.
-        this.swSender.WriteLine(sendMsg);
-        this.swSender.Flush();
-        return jobId;
     }
 
     private ConfigMessageConnex GetConfigMessageConnexByJobId(string jobid)

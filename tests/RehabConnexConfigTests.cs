@@ -51,6 +51,8 @@ public class RehabConnexConfigTests : Stage
         Frame();
         WaitFor("Button \"Not connected ");
         WaitFor("Button \"----devices*----\"", Panel);
+        Click("Button \"Load list\"");
+        Assert.Contains("Label \"Console\"", Screen());
     }
 
     [Fact]
@@ -72,13 +74,13 @@ public class RehabConnexConfigTests : Stage
         StartServer();
         StartProgram();
         Click("Button \"robot\"", "GAME DEVICE");
-        Click("Button \"----slotsets----\"");
+        Click("Button \"----slotsets*----\"");
         Click("Button \"normalized\"");
         // the frame of the choice is drawn to its end
         Assert.Contains("Label \"Console\"", Screen());
-        Click("Button \"position\"", "----slots----");
+        Click("Button \"position\"", "----slots*----");
         Click("Button \"glove\"", "Button \"----devices*-");
-        Click("Button \"----slotsets----\"", "Button \"glove*\"");
+        Click("Button \"----slotsets*----\"", "Button \"glove*\"");
         Click("Button \"normalized\"", "Button \"glove*\"");
         Click("Button \"vibration\"");
         Click("Button \"add patch\"");
@@ -169,6 +171,33 @@ public class RehabConnexConfigTests : Stage
         Click("Button \"send\"", Panel);
         int console = WaitFor(" error no+node+at+no.such.node -", "Label \"Console\"");
         Assert.Matches("^\\[\\d+\\] TextArea \"> reply job\\d+ error no\\+node", screen[console]);
+    }
+
+    [Fact]
+    public void Replies_HandledWhileThePanelIsDrawnAndSends()
+    {
+        StartFakeServer();
+        StartProgram();
+        StreamWriter toGameLogic;
+        Accept(out toGameLogic);
+        StreamWriter toPanel;
+        StreamReader fromPanel = Accept(out toPanel);
+        toPanel.Write("reply job4 ok " + string.Concat(Enumerable.Range(100, 2000).Select(i => i + ",")) + " -\n");
+        for (int clicks = 0; !Screen().Contains("Button \"2099\"") || clicks < 20; clicks++)
+        {
+            Engine.Click(WaitFor("Button \"----devices", Panel));
+            Frame();
+            Assert.Contains("Label \"Console\"", Screen());
+        }
+        Steps(0.5);
+        Open("Structure");
+        Click("Button \"LoadStructure\"");
+        // every request in turn takes the next job id
+        string[] request;
+        for (int job = 1; (request = NextRequest(fromPanel))[2] != "structure"; job++)
+        {
+            Assert.Equal("job" + job, request[1]);
+        }
     }
 
     [Fact]
