@@ -739,10 +739,10 @@ public class RehabConnexConfig : MonoBehaviour
                     }
                     this.containerTopFlow += 25;
                     Int32 heighta = 350;
-                    // This check trims consoleText, not the structure text shown below.
+                    // This check trims consoleText, not the structure text, to the console's 600 characters.
                     if (this.consoleText.Length > 600)
                     {
-                        this.consoleText = this.consoleText.Substring(0, 200);
+                        this.consoleText = this.consoleText.Substring(0, 600);
                     }
                     this.structureDebug = GUI.TextArea(new Rect(containerLeft, this.containerTopFlow, 600, heighta), this.structureDebug, this.styleText);
                     this.containerTopFlow += heighta;
