@@ -97,8 +97,7 @@ public class GameLogic : MonoBehaviour
 						continue;
 					}
 					
-					string[] twoParts = null;
-					twoParts = line.Split(new char[] { ' ' });
+					string[] twoParts = line.Split(new char[] { ' ' });
 					if(twoParts.Length > 1)
 					{
 						string key = twoParts[0];
@@ -316,11 +315,9 @@ public class GameLogic : MonoBehaviour
 				if(configSlotMessage.replyStatus.Equals("ok"))
 				{
 					slotsFoundOk = true;
-					string themessage = configSlotMessage.replyArgument;
-					string[] testarg = null;
-					testarg = themessage.Split(new char[] { ',' });
-					for(int i=0;i<testarg.Length;i++){
-						addDeviceToConfig(testarg[i]);
+					string[] slotIds = configSlotMessage.replyArgument.Split(new char[] { ',' });
+					for(int i=0;i<slotIds.Length;i++){
+						addDeviceToConfig(slotIds[i]);
 					}
 				}
 			}
@@ -334,10 +331,10 @@ public class GameLogic : MonoBehaviour
 		}
 	}
 	
-	public void addDeviceToConfig(string deviceId)
+	public void addDeviceToConfig(string slotId)
 	{
 		if(rehabConnexClient != null){
-			rehabConnexClient.AddSlotById(deviceId);
+			rehabConnexClient.AddSlotById(slotId);
 		}
 	}
 	
@@ -529,14 +526,14 @@ public class GameLogic : MonoBehaviour
 					for(int ci=0;ci<arrClients.Count; ci++){
 						Client c = (Client)arrClients[ci];
 						
-						bool showmessage = true;
+						bool showClient = true;
 						// Clients in the "configsystem" category and clients without devices are
 						// hidden; the connect picker and ShowConnectionSelection use the same
 						// rule.
-						if(c.category.Equals("configsystem")){showmessage = false;}
-						if(c.arrDevices.Count == 0){showmessage = false;}
+						if(c.category.Equals("configsystem")){showClient = false;}
+						if(c.arrDevices.Count == 0){showClient = false;}
 						
-						if(showmessage)
+						if(showClient)
 						{
 							for(int di=0;di<c.arrDevices.Count; di++)
 							{
@@ -924,16 +921,16 @@ public class GameLogic : MonoBehaviour
 			if(debugLayer){
 				GUI.Label(new Rect(0, 30, Screen.width,Screen.height), string.Empty, displayOverlayStyle);
 				GUI.Label(new Rect(0, 30, Screen.width,20), "DEBUG", displayTitleStyle);
-				ArrayList arrTsl = rehabConnexClient.slotData.getSlotArray();
-				Slot sltsl;
-				string arrTslText = "--- Slots ---";
-				for(int i=0;i<arrTsl.Count;i++){
-					sltsl = (Slot)arrTsl[i];
-					arrTslText += "\n"+i+": "+sltsl.path+" "+sltsl.name+" "+sltsl.dataValue;
+				ArrayList arrDataSlots = rehabConnexClient.slotData.getSlotArray();
+				Slot dataSlot;
+				string dataSlotsText = "--- Slots ---";
+				for(int i=0;i<arrDataSlots.Count;i++){
+					dataSlot = (Slot)arrDataSlots[i];
+					dataSlotsText += "\n"+i+": "+dataSlot.path+" "+dataSlot.name+" "+dataSlot.dataValue;
 				}
-				GUI.Label(new Rect(10,10,450,200), arrTslText);
+				GUI.Label(new Rect(10,10,450,200), dataSlotsText);
 				
-				string si = "Messages";
+				string debugText = "Messages";
 	        	// The debug panel draws over the right half, with the last ten waiting messages,
 	        	// all slots and all patches.
 	        	int hpos = Screen.width/2;
@@ -959,25 +956,25 @@ public class GameLogic : MonoBehaviour
 				}
 	        	for(int i=maxMessages;i<arrConfigMessages.Count;i++){
 	           		cmTemp = (ConfigMessage)arrConfigMessages[i];
-	           		si+= "\n "+i+"  "+cmTemp.externalId+" ["+cmTemp.command+"] {"+cmTemp.path+"} "+cmTemp.argument+" > ("+cmTemp.status+") > ("+cmTemp.replyStatus+") "+cmTemp.replyArgument;
+	           		debugText+= "\n "+i+"  "+cmTemp.externalId+" ["+cmTemp.command+"] {"+cmTemp.path+"} "+cmTemp.argument+" > ("+cmTemp.status+") > ("+cmTemp.replyStatus+") "+cmTemp.replyArgument;
 	        	}
 				
-				si += "\nSlots ";
+				debugText += "\nSlots ";
 				ArrayList arrSlots2 = rehabConnexClient.GetSystemSlots();
 				Slot sl2;
 				for(int i=0;i<arrSlots2.Count; i++){
 					sl2 = (Slot)arrSlots2[i];
-					si+= "\n "+i+" {"+sl2.id+"}/"+sl2.slotAbstract+"/ ["+sl2.status+"] +"+
+					debugText+= "\n "+i+" {"+sl2.id+"}/"+sl2.slotAbstract+"/ ["+sl2.status+"] +"+
 						sl2.slotType+"+|"+sl2.function+"| ("+sl2.name+"/"+sl2.clearName+") v:"+sl2.value+" o:"+sl2.owner+" c: <"+sl2.configgui+" /"+sl2.configvalues+" / "+sl2.configvalueslabels+" / r: "+sl2.relayslot+"> ";
 				}
-				si += "\nPatches ";
-				ArrayList arrSlots3 = rehabConnexClient.arrPatches;
-				Patch sl3;
-				for(int i=0;i<arrSlots3.Count; i++){
-					sl3 = (Patch)arrSlots3[i];
-					si+= "\n "+i+" {"+sl3.id+"} slotA: "+sl3.fromId+"/"+sl3.fromPath+"/"+sl3.fromName+"/"+sl3.fromLabel+"\nslotB: "+sl3.toId+"/"+sl3.toPath+"/"+sl3.toName+"/"+sl3.toLabel+" ";
+				debugText += "\nPatches ";
+				ArrayList arrPatches = rehabConnexClient.arrPatches;
+				Patch pa;
+				for(int i=0;i<arrPatches.Count; i++){
+					pa = (Patch)arrPatches[i];
+					debugText+= "\n "+i+" {"+pa.id+"} slotA: "+pa.fromId+"/"+pa.fromPath+"/"+pa.fromName+"/"+pa.fromLabel+"\nslotB: "+pa.toId+"/"+pa.toPath+"/"+pa.toName+"/"+pa.toLabel+" ";
 				}
-				GUI.Label(new Rect(hpos,vpos2+50,Screen.width/2,700), si);
+				GUI.Label(new Rect(hpos,vpos2+50,Screen.width/2,700), debugText);
 				
 				
 			}
@@ -998,10 +995,10 @@ public class GameLogic : MonoBehaviour
 		for(int ci=0;ci<arrClients.Count; ci++){
 			Client c = (Client)arrClients[ci];
 			
-			bool dp = true;
-			if(c.category.Equals("configsystem")){dp = false;}
-			if(c.arrDevices.Count == 0){dp = false;}
-			if(dp)
+			bool showClient = true;
+			if(c.category.Equals("configsystem")){showClient = false;}
+			if(c.arrDevices.Count == 0){showClient = false;}
+			if(showClient)
 			{
 				for(int di=0;di<c.arrDevices.Count; di++)
 				{
@@ -1011,7 +1008,7 @@ public class GameLogic : MonoBehaviour
 						int addedSlotList = 0;
 						
 						int iconWidthx = 0;
-						int ivposx = Screen.width*22/100;
+						int connectButtonWidth = Screen.width*22/100;
 						int disHorSlotFieldsx = 0;
 						
 						for(int sli=0;sli<d.arrSlots.Count; sli++)
@@ -1044,7 +1041,7 @@ public class GameLogic : MonoBehaviour
 								usableTypeSlot = "[ ] ";
 							}
 							
-							if(GUI.Button(new Rect(disHorSlotFieldsx, ypos, iconWidthx+ivposx, 20), usableTypeSlot+string.Empty+sl.label+" ("+sl.name+")",displayConnectionButtonsSelect))
+							if(GUI.Button(new Rect(disHorSlotFieldsx, ypos, iconWidthx+connectButtonWidth, 20), usableTypeSlot+string.Empty+sl.label+" ("+sl.name+")",displayConnectionButtonsSelect))
 							{
 								// The id is read before DoPatchAction, which clears
 								// showConnectSlotId.
@@ -1064,7 +1061,7 @@ public class GameLogic : MonoBehaviour
 							}
 							addedSlotList++;
 							//[Column Limit] by:
-							disHorSlotFieldsx = disHorSlotFieldsx+iconWidthx+ivposx+5;
+							disHorSlotFieldsx = disHorSlotFieldsx+iconWidthx+connectButtonWidth+5;
 							if(addedSlotList%4 == 0){
 								ypos += 30;
 								disHorSlotFieldsx = 0;
