@@ -197,14 +197,14 @@ public class RehabConnexConfig : MonoBehaviour
         }
     }
 
-    public void AddClient(string deviceId)
+    public void AddClient(string clientId)
     {
         Node n = new Node();
         n.nodeType = "client";
-        n.id = string.Empty + deviceId;
+        n.id = string.Empty + clientId;
         // Ids already known under any node type are skipped, so the same id will not show up both
         // as a client and as a device.
-        if (!checkExistsNode(deviceId))
+        if (!checkExistsNode(clientId))
         {
             arrClients.Add(n);
             arrNodes.Add(n);
@@ -245,16 +245,16 @@ public class RehabConnexConfig : MonoBehaviour
         this.UpdateNodeName(deviceId, deviceName);
     }
 
-    public void AddPatch(string deviceId)
+    public void AddPatch(string patchId)
     {
         Node n = new Node();
         n.nodeType = "patch";
-        n.id = string.Empty + deviceId;
+        n.id = string.Empty + patchId;
         // An empty id returns here before the duplicate check, which would otherwise print an
         // error for it.
-        if (deviceId.Equals(string.Empty))
+        if (patchId.Equals(string.Empty))
             return;
-        if (!checkExistsNode(deviceId))
+        if (!checkExistsNode(patchId))
         {
             arrPatches.Add(n);
             arrNodes.Add(n);
@@ -323,19 +323,19 @@ public class RehabConnexConfig : MonoBehaviour
         }
     }
 
-    public void UpdateNodePath(string nodeId, string nodeName)
+    public void UpdateNodePath(string nodeId, string nodePath)
     {
-        print("UpdateNode( " + nodeId + ", " + nodeName + " )");
+        print("UpdateNode( " + nodeId + ", " + nodePath + " )");
         if ((nodeId.Equals(string.Empty)) || (nodeId == null))
         {
-            print("UpdateNodeName( " + nodeId + "," + nodeName + " ) No corret ID!");
+            print("UpdateNodeName( " + nodeId + "," + nodePath + " ) No corret ID!");
             return;
         }
         foreach (Node n in this.arrNodes)
         {
             if (n.id.Equals(nodeId))
             {
-                n.path = nodeName;
+                n.path = nodePath;
             }
         }
     }
@@ -738,14 +738,14 @@ public class RehabConnexConfig : MonoBehaviour
                         this.structureWaitJobId = this.SendConfigMessageConnex("get", "structure", string.Empty);
                     }
                     this.containerTopFlow += 25;
-                    Int32 heighta = 350;
+                    Int32 height = 350;
                     // This check trims consoleText, not the structure text, to the console's 600 characters.
                     if (this.consoleText.Length > 600)
                     {
                         this.consoleText = this.consoleText.Substring(0, 600);
                     }
-                    this.structureDebug = GUI.TextArea(new Rect(containerLeft, this.containerTopFlow, 600, heighta), this.structureDebug, this.styleText);
-                    this.containerTopFlow += heighta;
+                    this.structureDebug = GUI.TextArea(new Rect(containerLeft, this.containerTopFlow, 600, height), this.structureDebug, this.styleText);
+                    this.containerTopFlow += height;
                 }
 
                 #endregion
@@ -888,24 +888,23 @@ public class RehabConnexConfig : MonoBehaviour
     public void ProcessDataReceived()
     {
         string data = string.Empty;
-        int btemp = -1;
+        int lineEnd = -1;
         lock (this)
         do
         {
             // The buffer may hold several messages or a partial one. Each loop pass takes exactly
             // one complete "\n"-terminated line. Any trailing partial line stays in stringBuffer
             // until more bytes arrive.
-            btemp = stringBuffer.IndexOf("\n");
-            if (btemp != -1)
+            lineEnd = stringBuffer.IndexOf("\n");
+            if (lineEnd != -1)
             {
-                data = stringBuffer.Substring(0, btemp);
-                stringBuffer = stringBuffer.Substring(btemp + 1);
+                data = stringBuffer.Substring(0, lineEnd);
+                stringBuffer = stringBuffer.Substring(lineEnd + 1);
                 System.Console.WriteLine("INPUT: " + data);
-                string[] args = null;
                 // Fields are split on single spaces, which is why senders encode spaces in the
-                // argument as "+". Lines with three fields or fewer are consumed and dropped
+                // argument as "+". Lines with fewer than three fields are consumed and dropped
                 // without any action.
-                args = data.Split(' ');
+                string[] args = data.Split(' ');
                 if (args.Length > 2)
                 {
                     string command = args[0];
@@ -966,7 +965,7 @@ public class RehabConnexConfig : MonoBehaviour
             {
                 return;
             }
-        } while (btemp != -1);
+        } while (lineEnd != -1);
     }
 
     /// <summary>
@@ -1145,8 +1144,7 @@ public class RehabConnexConfig : MonoBehaviour
     public string[] GetArraySplit(string strThis)
     {
         char[] delimiterChars = { ',' };
-        string[] returnValue = strThis.Split(delimiterChars);
-        return returnValue;
+        return strThis.Split(delimiterChars);
     }
 
     public bool CheckCorrectId(string possibleId)
@@ -1155,7 +1153,7 @@ public class RehabConnexConfig : MonoBehaviour
         {
             // The parsed value is discarded. Only whether the text parses as an Int32 matters:
             // "12" gives true, while "x" or "99999999999" gives false.
-            Int32 i = System.Convert.ToInt32(possibleId);
+            System.Convert.ToInt32(possibleId);
             return true;
         }
         catch (Exception)
@@ -1201,14 +1199,14 @@ public class RehabConnexConfig : MonoBehaviour
             }
 
             //Buildup the normal configmessageconnex object
-            ConfigMessageConnex cmfToSend = new ConfigMessageConnex();
-            cmfToSend.externalId = jobId;
-            cmfToSend.command = cmd;
-            cmfToSend.path = cmdPath;
-            cmfToSend.argument = cmdArgument;
+            ConfigMessageConnex cfmToSend = new ConfigMessageConnex();
+            cfmToSend.externalId = jobId;
+            cfmToSend.command = cmd;
+            cfmToSend.path = cmdPath;
+            cfmToSend.argument = cmdArgument;
 
             //add it to history, it can be helpful later on to rebuild relations
-            this.arrConfigMessageSent.Add(cmfToSend);
+            this.arrConfigMessageSent.Add(cfmToSend);
 
             // Wire format is "cmd jobId path argument" separated by single spaces. Only the argument
             // is escaped, so a path with a space would shift the fields seen by the receiver.
@@ -1248,8 +1246,7 @@ public class RehabConnexConfig : MonoBehaviour
 
     public ConfigMessageConnex convertStringToConfigMessageConnex(string data)
     {
-        string[] args = null;
-        args = data.Split(' ');
+        string[] args = data.Split(' ');
         // Four fields are required here, while ProcessDataReceived accepts three.
         if (args.Length > 3)
         {
